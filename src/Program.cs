@@ -10,6 +10,8 @@ using System.Windows.Forms;
 class Program {
     const int Port = 47123;
     static byte[] Page = new byte[0];
+    // The relay's target, read once; BRAINY_UPSTREAM points it at another service.
+    static string Upstream = Environment.GetEnvironmentVariable("BRAINY_UPSTREAM") ?? "https://text.pollinations.ai/openai";
 
     // Is a Brainy listener already answering on the port?
     static bool HelperIsBrainy() {
@@ -186,7 +188,7 @@ class Program {
                 // content as soon as it arrives.
                 if (Encoding.UTF8.GetString(body, 0, got).Contains("\"stream\":true")) {
                     try {
-                        var sreq = (HttpWebRequest)WebRequest.Create("https://text.pollinations.ai/openai");
+                        var sreq = (HttpWebRequest)WebRequest.Create(Upstream);
                         sreq.Method = "POST"; sreq.ContentType = "application/json";
                         sreq.UserAgent = "BrainyApp/2.5 (Windows)";
                         sreq.Timeout = 85000; sreq.ReadWriteTimeout = 85000;
@@ -211,9 +213,10 @@ class Program {
                     } catch (WebException we) {
                         byte[] errb;
                         if (we.Response != null) {
-                            // The upstream error body is relayed unchanged, always under status
-                            // 402.
-                            using (var er = we.Response) errb = ReadAll(er.GetResponseStream()); status = 402;
+                            // The upstream error body is relayed unchanged, under the upstream's
+                            // own status.
+                            status = (int)((HttpWebResponse)we.Response).StatusCode;
+                            using (var er = we.Response) errb = ReadAll(er.GetResponseStream());
                         } else { errb = Encoding.UTF8.GetBytes("{\"error\":\"network\"}"); status = 502; }
                         Write(ns, "HTTP/1.1 " + status + " OK\r\nAccess-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: POST, OPTIONS\r\nAccess-Control-Allow-Headers: Content-Type\r\nAccess-Control-Allow-Private-Network: true\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: " + errb.Length + "\r\nConnection: close\r\n\r\n", errb);
                         return;
@@ -222,7 +225,7 @@ class Program {
 
                 byte[] reply;
                 try {
-                    var req = (HttpWebRequest)WebRequest.Create("https://text.pollinations.ai/openai");
+                    var req = (HttpWebRequest)WebRequest.Create(Upstream);
                     req.Method = "POST"; req.ContentType = "application/json";
                     req.UserAgent = "BrainyApp/1.2 (Windows)";
                     req.Timeout = 85000; req.ReadWriteTimeout = 85000;
@@ -231,9 +234,10 @@ class Program {
                         reply = ReadAll(resp.GetResponseStream());
                     }
                 } catch (WebException we) {
-                    // Here an upstream error body is relayed with status still 200; only a network
+                    // An upstream error body is relayed under the upstream's own status; a network
                     // failure sets 502.
                     if (we.Response != null) {
+                        status = (int)((HttpWebResponse)we.Response).StatusCode;
                         using (var er = we.Response) reply = ReadAll(er.GetResponseStream());
                     } else {
                         reply = Encoding.UTF8.GetBytes("{\"error\":\"network\"}");
