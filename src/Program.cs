@@ -26,9 +26,8 @@ class Program {
 
     [STAThread]
     static void Main(string[] args) {
-        // If the runtime rejects this protocol value, fall back to TLS 1.2 so the HTTPS calls
-        // still work.
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+        // If the runtime rejects TLS 1.3, fall back to TLS 1.2 so the HTTPS calls still work.
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         try {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brainy");
