@@ -18,8 +18,8 @@ class Program {
         try {
             var r = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + "/ping");
             r.Timeout = 3000;
-            using (var x = (HttpWebResponse)r.GetResponse())
-            using (var sr = new StreamReader(x.GetResponseStream()))
+            using (var resp = (HttpWebResponse)r.GetResponse())
+            using (var sr = new StreamReader(resp.GetResponseStream()))
                 return sr.ReadToEnd().Trim() == "brainy";
         } catch { return false; }
     }
